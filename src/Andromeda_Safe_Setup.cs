@@ -12,7 +12,7 @@ namespace AndromedaSFX
     class Program
     {
         private static string zipName = "Andromeda_Files_v0.6.0.zip";
-        private static string downloadUrl = "https://downloads.example/Andromeda_Files_v0.6.0.zip";
+        private static string downloadUrl = Environment.GetEnvironmentVariable("ANDROMEDA_DOWNLOAD_URL") ?? "https://downloads.example/Andromeda_Files_v0.6.0.zip";
         
         private static Form splash;
         private static ProgressBar progressBar;

@@ -117,7 +117,16 @@ namespace AndromedaSFX
                             int percent = ev.ProgressPercentage;
                             double mbReceived = ev.BytesReceived / 1024.0 / 1024.0;
                             double mbTotal = ev.TotalBytesToReceive / 1024.0 / 1024.0;
-                            UpdateStatus($"Lade Installationsdaten herunter...\n{percent}% ({mbReceived:0.0} MB / {mbTotal:0.0} MB)", percent);
+                            try
+                            {
+                                UpdateStatus($"Lade Installationsdaten herunter...\n{percent}% ({mbReceived:0.0} MB / {mbTotal:0.0} MB)", percent);
+                            }
+                            catch (Exception ex)
+                            {
+                                // Splash wurde geschlossen: Fehler an den wartenden Thread weitergeben
+                                downloadException = ex;
+                                downloadSignal.Set();
+                            }
                         };
 
                         client.DownloadFileCompleted += (s, ev) =>
@@ -171,9 +180,13 @@ namespace AndromedaSFX
             }
             finally
             {
-                splash.Invoke(new Action(() => {
-                    splash.Close();
-                }));
+                // Splash kann bereits vom Benutzer geschlossen sein
+                if (!splash.IsDisposed)
+                {
+                    splash.Invoke(new Action(() => {
+                        splash.Close();
+                    }));
+                }
             }
         }
 

@@ -31,6 +31,11 @@ public class SetupTests
     {
         using var server = Serve(Package(true), out string url);
         Assert.Contains("Andromeda_Installer_Parts.exe, Daten.txt", Run(SetupFolder(null), url));
+
+        // The user closes the splash during the download: the Fehler box, no crash, and the setup ends.
+        var close = Task.Run(() => Close("Vorbereitung"));
+        Assert.DoesNotContain(Installed, Run(SetupFolder(null), url, "^Fehler$"));
+        close.Wait();
     }
 
     [Fact]
@@ -94,19 +99,44 @@ public class SetupTests
             var output = setup.StandardOutput.ReadToEndAsync();
             if (dialog != null)
             {
-                var search = new ProcessStartInfo("timeout") { RedirectStandardOutput = true, ArgumentList = { "30", "xdotool", "search", "--sync", "--name", dialog } };
-                string window = Process.Start(search)!.StandardOutput.ReadToEnd().Split('\n')[0];
-                Assert.True(window != "", "no dialog " + dialog);
-                Thread.Sleep(500);
+                string window = Window(dialog);
                 Process.Start("xdotool", $"key --window {window} {keys}").WaitForExit();
             }
             Assert.True(setup.WaitForExit(60000), "the setup did not exit");
+            Assert.Equal(0, setup.ExitCode);
             return output.Result;
         }
         finally { if (!setup.HasExited) setup.Kill(true); }
     }
 
-    // The download server's stand-in on loopback: every GET gets the package, or 404 where there is none.
+    // Waits for the window whose name matches and returns its id.
+    static string Window(string name)
+    {
+        var search = new ProcessStartInfo("timeout") { RedirectStandardOutput = true, ArgumentList = { "30", "xdotool", "search", "--sync", "--name", name } };
+        string window = Process.Start(search)!.StandardOutput.ReadToEnd().Split('\n')[0];
+        Assert.True(window != "", "no window " + name);
+        Thread.Sleep(500);
+        return window;
+    }
+
+    // Closes the window as its close button does, with WM_DELETE_WINDOW (python3-xlib), a second after it appears.
+    static void Close(string name)
+    {
+        const string script = """
+            import sys
+            from Xlib import display, X
+            from Xlib.protocol import event
+            d = display.Display()
+            w = d.create_resource_object('window', int(sys.argv[1]))
+            w.send_event(event.ClientMessage(window=w, client_type=d.intern_atom('WM_PROTOCOLS'), data=(32, [d.intern_atom('WM_DELETE_WINDOW'), X.CurrentTime, 0, 0, 0])))
+            d.flush()
+            """;
+        string window = Window(name);
+        Thread.Sleep(500);
+        Process.Start("/usr/bin/python3", ["-c", script, window])!.WaitForExit();
+    }
+
+    // The download server's stand-in on loopback: every GET gets the package, in pieces over some seconds like a slow line, or 404 where there is none.
     static HttpListener Serve(byte[]? package, out string url)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -122,7 +152,11 @@ public class SetupTests
             {
                 var context = await listener.GetContextAsync();
                 context.Response.StatusCode = package == null ? 404 : 200;
-                if (package != null) await context.Response.OutputStream.WriteAsync(package);
+                for (int i = 0; package != null && i < package.Length; i += 100)
+                {
+                    await context.Response.OutputStream.WriteAsync(package.AsMemory(i, Math.Min(100, package.Length - i)));
+                    await Task.Delay(80);
+                }
                 context.Response.Close();
             }
         });

@@ -75,8 +75,7 @@ namespace AndromedaSFX
             splash.Controls.Add(progressBar);
 
             splash.Shown += (sender, e) => {
-                Thread thread = new Thread(ProcessInstallation);
-                thread.Start();
+                new Thread(ProcessInstallation).Start();
             };
 
             Application.Run(splash);
@@ -168,8 +167,7 @@ namespace AndromedaSFX
 
                 ProcessStartInfo startInfo = new ProcessStartInfo(installerPath);
                 startInfo.UseShellExecute = true;
-                Process proc = Process.Start(startInfo);
-                proc.WaitForExit();
+                Process.Start(startInfo).WaitForExit();
 
                 // Temp-Ordner bereinigen
                 try { Directory.Delete(tempDir, true); } catch { }
